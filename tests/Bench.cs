@@ -5,7 +5,6 @@ using System.IO.Ports;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using ATmega;
 using AvrTarget;
 using Microsoft.Win32;
 using MonoStart;

@@ -11,7 +11,7 @@ namespace AvrTarget {
         /// <summary>
         /// Answer to an end marker: a character that no table of ATmegaBoot uses.
         /// </summary>
-        public const char EndAnswer = '*';
+        const char EndAnswer = '*';
         /// <summary>
         /// ATmega8: device 'A', 64-byte pages 'R', 512-word boot section 'c', 8K flash 'l',
         /// 512-byte EEPROM '1'.
@@ -25,28 +25,25 @@ namespace AvrTarget {
 
         readonly Pty Line;
         readonly string Ident;
-        public readonly int PageSize;
+        readonly int PageSize;
         public readonly byte[] Flash = new byte[512 * 1024];
         /// <summary>
         /// End of the last page written: the flash image is Flash[0 .. FlashEnd - 1].
         /// </summary>
         public int FlashEnd;
         public readonly SortedDictionary<int, byte> EEprom = new SortedDictionary<int, byte>();
-        public int LockByte = -1;
+        public int LockByte;
         /// <summary>
         /// Every line the target printed, in order.
         /// </summary>
         public readonly List<string> Reports = new List<string>();
-        public string FlashHexFile;
-        public string EEpromHexFile;
+        string FlashHexFile;
+        string EEpromHexFile;
         string Received = "";
 
         public BootTarget(Pty line, string ident) {
             Line = line;
             Ident = ident;
-            for (int i = 0; i < Flash.Length; i++) {
-                Flash[i] = 0xff;
-            }
             foreach (char c in ident) {
                 int index = "QRSTV".IndexOf(c);
                 if (index >= 0) {
@@ -71,11 +68,13 @@ namespace AvrTarget {
             target.Run();
         }
 
-        public Thread Start() {
+        /// <summary>
+        /// Runs the target on a thread of its own, for a program in the same process.
+        /// </summary>
+        public void Start() {
             Thread thread = new Thread(Run);
             thread.IsBackground = true;
             thread.Start();
-            return thread;
         }
 
         /// <summary>
@@ -96,8 +95,17 @@ namespace AvrTarget {
             }
         }
 
+        /// <summary>
+        /// One session from the start; what the target holds is what this session wrote.
+        /// </summary>
         void Session() {
             Received = "";
+            for (int i = 0; i < Flash.Length; i++) {
+                Flash[i] = 0xff;
+            }
+            FlashEnd = 0;
+            EEprom.Clear();
+            LockByte = -1;
             do {
                 Send("U");
             } while (!WaitFor('U', 1000));
@@ -184,15 +192,16 @@ namespace AvrTarget {
         }
 
         /// <summary>
-        /// Intel HEX of the given bytes, records of up to 16 contiguous bytes, with an 04 record
-        /// where the upper address changes; written to file as well when one is named.
+        /// Intel HEX of the given bytes, records of up to 16 contiguous bytes within one 64K
+        /// block, with an 04 record where the block changes; written to file as well when one is
+        /// named.
         /// </summary>
         static string Hex(SortedDictionary<int, byte> bytes, string file) {
             StringWriter hex = new StringWriter();
             List<byte> record = new List<byte>();
             int start = 0, upper = 0;
             foreach (KeyValuePair<int, byte> pair in bytes) {
-                if (record.Count == 16 || (record.Count > 0 && start + record.Count != pair.Key)) {
+                if (record.Count == 16 || (record.Count > 0 && (start + record.Count != pair.Key || (pair.Key & 0xffff) == 0))) {
                     HexRecord(hex, start & 0xffff, 0, record);
                 }
                 if (record.Count == 0) {
