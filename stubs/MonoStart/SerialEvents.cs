@@ -24,7 +24,10 @@ namespace MonoStart {
             timer.Tick += delegate {
                 foreach (Form form in new ArrayList(Application.OpenForms)) {
                     foreach (FieldInfo field in form.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)) {
-                        SerialPort port = field.GetValue(form) as SerialPort;
+                        if (field.FieldType != typeof(SerialPort)) {
+                            continue;
+                        }
+                        SerialPort port = (SerialPort)field.GetValue(form);
                         if (port != null && port.IsOpen && port.BytesToRead > 0) {
                             OnDataReceived.Invoke(port, Chars);
                         }
