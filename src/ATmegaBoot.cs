@@ -751,11 +751,11 @@ namespace ATmega {
                 // the (char)128 cases below. A text read with the port's ASCII encoding would not
                 // keep them.
                 char character = (char)Comm1.ReadByte();
-                lblInfo.Text = lblInfo.Text + character.ToString();
+                SetLabelText(lblInfo.Text + character.ToString(), lblInfo);
                 // The echo label keeps at most 35 characters and then restarts with the current
                 // one.
                 if (lblInfo.Text.Length >= 36) {
-                    lblInfo.Text = character.ToString();
+                    SetLabelText(character.ToString(), lblInfo);
                 }
 
                 // 'U' (0x55 = 85) is echoed back unchanged.
@@ -780,7 +780,7 @@ namespace ATmega {
                     MemType = 'F';
                     SendMessage("");
                     Retry = 0;
-                    lblInfo.Text = ">";
+                    SetLabelText(">", lblInfo);
                     if (FlashOpened == true) {
                         PagePtr = 0;
                         Retry = 0;
@@ -1126,6 +1126,7 @@ namespace ATmega {
                     key = Registry.CurrentUser.CreateSubKey("Software\\ATmegaLoader");
                 }
                 key.SetValue("CommSpeed", CommSpeed.SelectedIndex);
+                key.Close();
             }
             else {
                 // Setting PortSelect back to 0 raises its SelectedIndexChanged, which calls
@@ -1148,6 +1149,7 @@ namespace ATmega {
                     PortOpenClose.Text = "关闭串口";
                 }
                 catch {
+                    lblComm.Text = Comm1.PortName + "已打开或不存在!";
                 }
             }
 
@@ -1171,9 +1173,8 @@ namespace ATmega {
         private void FlashOpen_Click(object sender, System.EventArgs e) {
             OpenFileDialog.Filter = "Intel HEX File (*.hex)|*.hex|All files (*.*)|*.*";
             OpenFileDialog.ReadOnlyChecked = true;
-            OpenFileDialog.ShowDialog(this);
 
-            if (OpenFileDialog.FileName.ToString() != null) {
+            if (OpenFileDialog.ShowDialog(this) == DialogResult.OK) {
                FlashFileNameHex=OpenFileDialog.FileName.ToString();
                 FlashFileName.Text = OpenFileDialog.FileName.ToString();
                 SendMessage("已选择闪存文件");
@@ -1184,6 +1185,7 @@ namespace ATmega {
                     key = Registry.CurrentUser.CreateSubKey("Software\\ATmegaLoader");
                 }
                 key.SetValue("FlashFileName", OpenFileDialog.FileName.ToString());
+                key.Close();
 
                 FlashOpened = FillFlash();
                 if (FlashOpened == false) {
@@ -1199,6 +1201,7 @@ namespace ATmega {
                 key = Registry.CurrentUser.CreateSubKey("Software\\ATmegaLoader");
             }
             key.SetValue("BLB01", BLB01.Checked);
+            key.Close();
         }
 
         private void BLB02_CheckedChanged(object sender, System.EventArgs e) {
@@ -1207,6 +1210,7 @@ namespace ATmega {
                 key = Registry.CurrentUser.CreateSubKey("Software\\ATmegaLoader");
             }
             key.SetValue("BLB02", BLB02.Checked);
+            key.Close();
         }
 
         private void BLB11_CheckedChanged(object sender, System.EventArgs e) {
@@ -1215,6 +1219,7 @@ namespace ATmega {
                 key = Registry.CurrentUser.CreateSubKey("Software\\ATmegaLoader");
             }
             key.SetValue("BLB11", BLB11.Checked);
+            key.Close();
         }
 
         private void BLB12_CheckedChanged(object sender, System.EventArgs e) {
@@ -1223,6 +1228,7 @@ namespace ATmega {
                 key = Registry.CurrentUser.CreateSubKey("Software\\ATmegaLoader");
             }
             key.SetValue("BLB12", BLB12.Checked);
+            key.Close();
         }
         private byte[] ByteToByteArray(byte val) {
             byte[] Data1 = new byte[1];
@@ -1337,14 +1343,14 @@ namespace ATmega {
                 key = Registry.CurrentUser.CreateSubKey("Software\\ATmegaLoader");
             }
             key.SetValue("CommDTR", DTR.Checked);
+            key.Close();
         }
 
         private void EEpromOpen_Click(object sender, System.EventArgs e) {
             OpenFileDialog.Filter = "Intel HEX File (*.hex)|*.hex|All files (*.*)|*.*";
             OpenFileDialog.ReadOnlyChecked = true;
-            OpenFileDialog.ShowDialog(this);
 
-            if (OpenFileDialog.FileName.ToString() != null) {
+            if (OpenFileDialog.ShowDialog(this) == DialogResult.OK) {
                 EEpromFileNameHex = OpenFileDialog.FileName.ToString();
                 EEpromFileName.Text = OpenFileDialog.FileName.ToString();
                 SendMessage("已选择EEprom文件");
@@ -1355,6 +1361,7 @@ namespace ATmega {
                     key = Registry.CurrentUser.CreateSubKey("Software\\ATmegaLoader");
                 }
                 key.SetValue("EEpromFileName", OpenFileDialog.FileName.ToString());
+                key.Close();
 
                 EEpromOpened = FillEEprom();
                 if (EEpromOpened == false) {
@@ -1421,6 +1428,7 @@ namespace ATmega {
                 // First Char : ':'
                 if (HexLine[Ptr++] != ':') {
                     SendMessage("载入EEprom错误, 第 " + Line.ToString() + " 行.");
+                    Reader.Close();
                     return false;
                 }
 
@@ -1558,7 +1566,7 @@ namespace ATmega {
             FlashMax = 0x0000;
             ExtAddress = 0;
 
-            for (int i = 0; i < 128 * 1024; i++) {
+            for (int i = 0; i < 512 * 1024; i++) {
                 Flash[i] = 0xff;
 
             }
@@ -1583,6 +1591,7 @@ namespace ATmega {
 
 
                     SendMessage("闪存文件载入错误, 第 " + Line.ToString() + " 行");
+                    Reader.Close();
                     return false; ;
 
 
@@ -1690,6 +1699,7 @@ namespace ATmega {
                 key = Registry.CurrentUser.CreateSubKey("Software\\ATmegaLoader");
             }
             key.SetValue("CommRTS", RTS.Checked);
+            key.Close();
         }
 
         /// <summary>
@@ -1733,7 +1743,7 @@ namespace ATmega {
                 else {
                     SetStatusText("重试成功完成, 等待下一个目标");
                 }
-                ProgressBar.Value = 0;
+                SetProgressBar(1, 0);
                 BytePtr = 0;
             }
 
@@ -1899,6 +1909,7 @@ namespace ATmega {
                     key = Registry.CurrentUser.CreateSubKey("Software\\ATmegaLoader");
                 }
                 key.SetValue("CommPort", PortSelect.SelectedIndex);
+                key.Close();
             }
             else {
                 PortSelect.SelectedIndex = 0;

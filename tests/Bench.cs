@@ -72,18 +72,21 @@ namespace ATmega.Tests {
         }
 
         /// <summary>
-        /// Clicks a button that opens the file dialog and answers the dialog with path.
+        /// Clicks a button that opens the file dialog and answers the dialog with path, or cancels
+        /// it when path is null.
         /// </summary>
         public void OpenFile(string button, string path) {
             OpenFileDialog dialog = (OpenFileDialog)typeof(ATmegaBoot).GetField("OpenFileDialog", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
             System.Windows.Forms.Timer accept = new System.Windows.Forms.Timer();
-            dialog.FileName = path;
+            if (path != null) {
+                dialog.FileName = path;
+            }
             accept.Interval = 20;
             accept.Tick += delegate {
                 foreach (Form form in Application.OpenForms) {
                     if (form != Form && form.AcceptButton != null) {
                         accept.Dispose();
-                        form.AcceptButton.PerformClick();
+                        (path == null ? form.CancelButton : form.AcceptButton).PerformClick();
                         break;
                     }
                 }
@@ -122,6 +125,32 @@ namespace ATmega.Tests {
             foreach (char c in characters) {
                 Line.Write((byte)c);
             }
+        }
+
+        /// <summary>
+        /// Plays the target's side by hand and has the form's DataReceived handler take the
+        /// characters on another thread, as .NET's serial thread does, where a control touched
+        /// without Invoke fails.
+        /// </summary>
+        public void WriteToWorkerThread(string characters) {
+            Exception error = null;
+            Thread worker = new Thread(delegate() {
+                try {
+                    typeof(ATmegaBoot).GetMethod("Comm1_DataReceived", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form, new object[] { Port, null });
+                }
+                catch (Exception e) {
+                    error = e;
+                }
+            });
+            Events.Stop();
+            Write(characters);
+            WaitUntil(() => Port.BytesToRead == characters.Length);
+            Control.CheckForIllegalCrossThreadCalls = true;
+            worker.Start();
+            WaitUntil(() => !worker.IsAlive);
+            Control.CheckForIllegalCrossThreadCalls = false;
+            Events.Start();
+            Assert.Null(error);
         }
 
         /// <summary>

@@ -59,6 +59,13 @@ namespace ATmega.Tests {
                 Assert.Equal("EEprom文件超出范围.", bench.Messages.Last());
                 Assert.Equal("没有载入EEprom文件...  请先打开文件!", bench.Text("Status"));
                 Assert.Equal("", bench.Text("EEpromFileName"));
+
+                // A cancelled dialog loads nothing, though it still holds the name chosen last.
+                bench.OpenFile("FlashOpen", null);
+                Assert.Equal("", bench.Text("FlashFileName"));
+                bench.OpenFile("FlashOpen", Bench.HexFile("flash.hex", Bench.Record(0, 0, 1)));
+                bench.OpenFile("EEpromOpen", null);
+                Assert.Equal("", bench.Text("EEpromFileName"));
             }
         }
 

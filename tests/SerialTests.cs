@@ -57,6 +57,13 @@ namespace ATmega.Tests {
                 Assert.DoesNotContain(bench.Target.Reports, report => report.Contains("refused"));
                 Assert.Contains(Done, bench.StatusTexts);
             }
+            using (Bench bench = new Bench(true)) {
+                bench.OpenFile("EEpromOpen", Bench.HexFile("eeprom.hex", Bench.Record(0, 0, 9)));
+                // One byte, then the end of the pass, taken on the serial thread.
+                bench.WriteToWorkerThread(")!!");
+                Assert.Equal(new byte[] { 0, 0, 9, 9, 0xff, 0xff }, bench.Read(6));
+                Assert.Equal(0, bench.Get<ProgressBar>("ProgressBar").Value);
+            }
         }
 
         [Fact]
@@ -111,6 +118,11 @@ namespace ATmega.Tests {
                 bench.WaitUntil(() => bench.Text("lblInfo") == "UX8" + new string('*', 32));
                 bench.Write("*");
                 bench.WaitUntil(() => bench.Text("lblInfo") == "*");
+                // '>' with no flash file: the end marker, and its reply is consumed. The label is
+                // shown, so it has a handle.
+                bench.Click("MonitorButton");
+                bench.WriteToWorkerThread(">*");
+                Assert.Equal(">", bench.Text("lblInfo"));
             }
         }
 
