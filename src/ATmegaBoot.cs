@@ -1161,11 +1161,11 @@ namespace ATmega {
         /// </summary>
         private byte ASCIItoHEX(char ch) {
             if (ch >= '0' && ch <= '9') 
-                return (byte)((byte)ch - '0');
+                return (byte)(ch - '0');
             else if (ch >= 'A' && ch <= 'F')	
-                return (byte)((byte)ch - 'A' +10);
+                return (byte)(ch - 'A' +10);
             else if (ch >= 'a' && ch <= 'f')	
-                return (byte)((byte)ch - 'a' +10);
+                return (byte)(ch - 'a' +10);
             // default
                 return 0;
         }
@@ -1175,8 +1175,8 @@ namespace ATmega {
             OpenFileDialog.ReadOnlyChecked = true;
 
             if (OpenFileDialog.ShowDialog(this) == DialogResult.OK) {
-               FlashFileNameHex=OpenFileDialog.FileName.ToString();
-                FlashFileName.Text = OpenFileDialog.FileName.ToString();
+               FlashFileNameHex=OpenFileDialog.FileName;
+                FlashFileName.Text = OpenFileDialog.FileName;
                 SendMessage("已选择闪存文件");
                 SetStatusText("准备就绪, 等待目标");
 
@@ -1184,7 +1184,7 @@ namespace ATmega {
                 if (key == null) {
                     key = Registry.CurrentUser.CreateSubKey("Software\\ATmegaLoader");
                 }
-                key.SetValue("FlashFileName", OpenFileDialog.FileName.ToString());
+                key.SetValue("FlashFileName", OpenFileDialog.FileName);
                 key.Close();
 
                 FlashOpened = FillFlash();
@@ -1351,8 +1351,8 @@ namespace ATmega {
             OpenFileDialog.ReadOnlyChecked = true;
 
             if (OpenFileDialog.ShowDialog(this) == DialogResult.OK) {
-                EEpromFileNameHex = OpenFileDialog.FileName.ToString();
-                EEpromFileName.Text = OpenFileDialog.FileName.ToString();
+                EEpromFileNameHex = OpenFileDialog.FileName;
+                EEpromFileName.Text = OpenFileDialog.FileName;
                 SendMessage("已选择EEprom文件");
                 SetStatusText("准备就绪, 等待目标");
 
@@ -1360,7 +1360,7 @@ namespace ATmega {
                 if (key == null) {
                     key = Registry.CurrentUser.CreateSubKey("Software\\ATmegaLoader");
                 }
-                key.SetValue("EEpromFileName", OpenFileDialog.FileName.ToString());
+                key.SetValue("EEpromFileName", OpenFileDialog.FileName);
                 key.Close();
 
                 EEpromOpened = FillEEprom();
@@ -1719,11 +1719,11 @@ namespace ATmega {
 
                 CommWriteByte((byte)((BytePtr >> 8) & 0xff));
                 CommWriteByte((byte)(BytePtr & 0xff));
-                CommWriteByte((byte)(EEprom[BytePtr]));
+                CommWriteByte(EEprom[BytePtr]);
                 // Example: address 0x0102 with data 0x10 gives checksum 0x01 + 0x02 + 0x10 = 0x13.
                 crc = (byte)((BytePtr >> 8) & 0xff);
                 crc += (byte)(BytePtr & 0xff);
-                crc += (byte)(EEprom[BytePtr]);
+                crc += EEprom[BytePtr];
                 CommWriteByte(crc);
 
                 SendMessage("发送字节 #" + BytePtr.ToString());
