@@ -1231,9 +1231,7 @@ namespace ATmega {
             key.Close();
         }
         private byte[] ByteToByteArray(byte val) {
-            byte[] Data1 = new byte[1];
-            Data1[0] = val;
-            return Data1;
+            return new byte[] { val };
         }
 
         /// <summary>
@@ -1459,7 +1457,7 @@ namespace ATmega {
                 if (RecAddress > 4096) {
                     SendMessage("EEprom文件超出范围.");
                     Reader.Close();
-                    return false; ;
+                    return false;
 
                 }
 
@@ -1592,7 +1590,7 @@ namespace ATmega {
 
                     SendMessage("闪存文件载入错误, 第 " + Line.ToString() + " 行");
                     Reader.Close();
-                    return false; ;
+                    return false;
 
 
                 }
