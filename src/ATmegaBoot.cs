@@ -1403,7 +1403,7 @@ namespace ATmega {
             
             // The whole 128 KiB image is reset to 0xFF and marked unused before parsing, so bytes
             // from an earlier file are never sent.
-            for (int i = 0; i < 128 * 1024; i++) {
+            for (int i = 0; i < EEprom.Length; i++) {
                 EEprom[i] = 0xff;
                 EEpromUse[i] = false;
             }
@@ -1564,7 +1564,7 @@ namespace ATmega {
             FlashMax = 0x0000;
             ExtAddress = 0;
 
-            for (int i = 0; i < 512 * 1024; i++) {
+            for (int i = 0; i < Flash.Length; i++) {
                 Flash[i] = 0xff;
 
             }
